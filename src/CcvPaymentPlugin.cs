@@ -58,6 +58,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             {
                 subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(paymentSystem, false));
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(CcvPaymentProcessor.PaymentSystemName, AddButtonToPluginsMenu));
+                subscriptions.Add(PluginContext.Operations.AddButtonToPaymentScreen(CcvPaymentProcessor.PaymentSystemName, false, true, AddButtonToPaymentScreen));
                 subscriptions.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(CafeSessionCloseSubscribe));
                 subscriptions.Add(PluginContext.Notifications.CafeSessionOpening.Subscribe(CafeSessionOpenSubscribe));
             }
@@ -392,7 +393,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                     try
                     {
                         paymentWindow = new CcvWindow(EnumRequestType.Reconciliation,
-                            GeneratorHelpers.GenerateUniqId(), isThreadDemonStarted: true);
+                            GeneratorHelpers.GenerateUniqId(), isService: true);
 
                         paymentWindow.ShowDialog();
 

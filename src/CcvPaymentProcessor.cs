@@ -468,7 +468,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       return Extensions.WatchTimer<CardServiceResponse>((Func<CardServiceResponse>) (() =>
       {
         PluginContext.Log.Debug("GetLastMessage started");
-        CardServiceResponse responseDataFromPinpad = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(RequestGenerator.CardServiceRequestGen(EnumRequestType.RepeatLastMessage, GeneratorHelpers.GenerateUniqId(), (DateTime?) null), (string) null, viewManager);
+        CardServiceResponse responseDataFromPinpad = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(RequestGenerator.CardServiceRequestGen(EnumRequestType.RepeatLastMessage, GeneratorHelpers.GenerateUniqId(), (IOrder) null), (CancellationTokenSource) null, viewManager);
         PluginContext.Log.Debug(string.Format("GetLastMessage :: Response Original OverallResult : {0}", (object) responseDataFromPinpad?.OverallResult));
         if (viewManager != null)
         {
@@ -550,9 +550,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       {
         viewManager.ChangeProgressBarMessage(Language.Pay_PrintLastTicket);
         string uniqId = GeneratorHelpers.GenerateUniqId();
-        CardServiceRequest source = RequestGenerator.CardServiceRequestGen(EnumRequestType.TicketReprint, uniqId, (DateTime?) null);
+        CardServiceRequest source = RequestGenerator.CardServiceRequestGen(EnumRequestType.TicketReprint, uniqId, (IOrder) null);
         source.ToXml<CardServiceRequest>();
-        ccvPaymentClass.CardServiceResponse = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(source, (string) null, (IViewManager) null);
+        ccvPaymentClass.CardServiceResponse = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(source, (CancellationTokenSource) null, (IViewManager) null);
       }
       catch
       {

@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         /// Returns null for a null or empty list, so callers must check before printing. Each line
         /// becomes one child of "doc", keeping list order.
         /// </summary>
-        public static XElement ConvertToXElement(List<DeviceRequestOutputTextLine> list)
+        public static XElement ConvertToXElement(this List<DeviceRequestOutputTextLine> list)
         {
             XElement result = null;
 

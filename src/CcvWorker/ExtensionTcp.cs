@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
                     byteList.Add(value[0]);
 
                     if (byteList.Count == 4)
-                        packetSize = CcvPacketExtension.GetPacketSize(byteList) + 1;
+                        packetSize = CcvPacketExtension.GetPacketSize(byteList) + 3;
 
                     if (sizeCount > 3)
                         messageString += ((char) value[0]).ToString();

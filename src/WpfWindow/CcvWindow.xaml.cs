@@ -14,6 +14,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.WpfWindow
     using CcvWorker.Xsd;
     using Helpers;
     using Brarovo.Front.Api.CcvPaymentPlugin.Resources;
+    // Window.Language (an XmlLanguage) hides the resource class by its plain name.
+    using LanguageResources = Brarovo.Front.Api.CcvPaymentPlugin.Resources.Language;
     using Brarovo.Front.Api.Data.Orders;
     #endregion
     public partial class CcvWindow
@@ -128,7 +130,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.WpfWindow
                                                                      new DeviceRequestOutputTextLine
                                                                          {
                                                                              Value =
-                                                                                 Language.CancelOperation
+                                                                                 LanguageResources.CancelOperation
                                                                          }
                                                                  });
             try
@@ -193,14 +195,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.WpfWindow
                 {
                     if (e.InnerException is SocketException)
                         // Произошел таймаут подключения (т.е. нет сети или ошибка связи)
-                        this.CvvPaymentClass.ErrorMessage = Language.initialize_NoConnetcionWithPinpad;
+                        this.CvvPaymentClass.ErrorMessage = LanguageResources.initialize_NoConnetcionWithPinpad;
                     else
                         // Произошла какая-то ошибка, посмотрите в лог
-                        this.CvvPaymentClass.ErrorMessage = Language.initialize_UnknownErrorSeeLog;
+                        this.CvvPaymentClass.ErrorMessage = LanguageResources.initialize_UnknownErrorSeeLog;
                 }
                 else
                 {
-                    this.CvvPaymentClass.ErrorMessage = Language.initialize_NoConnetcionWithPinpad;
+                    this.CvvPaymentClass.ErrorMessage = LanguageResources.initialize_NoConnetcionWithPinpad;
                 }
 
                 this.CvvPaymentClass.ErrorExist = true;
