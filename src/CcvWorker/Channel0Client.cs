@@ -149,9 +149,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 					if (!isAbortCall) {
 						// Server is started before the request is sent so callbacks the terminal
 						// sends during the transaction can be received.
-						tcpServer = new Channel1Server();
+						var listenServer = tcpServer = new Channel1Server();
 						Task.Run(() => {
-							tcpServer.Listen(_ct.Token);
+							listenServer.Listen(_ct.Token);
 						});
 					} else {
 						PluginContext.Log.Debug("Channel0Client.RunClient :: Calling AbortRequest operation no action to listen server required.");
@@ -166,6 +166,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 					// Cancelling here stops the listening server when the exchange ends, whether
 					// it succeeded or not.
 					_ct?.Cancel();
+					// The port is freed before the next request starts its own server.
+					if (!isAbortCall) tcpServer?.Dispose();
 					PluginContext.Log.Debug("Channel0Client.RunClient :: Finished");
 				}
 			}

@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
         /// <summary>
         /// TCP-слушатель
         /// </summary>
-        private static TcpListener tcpListener;
+        private TcpListener tcpListener;
         public Channel1Server()
         {
             Extensions.Debug(PluginContext.Log, "Channel1Server.ctor :: starting");

@@ -113,7 +113,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
             {
                 WorkstationID = Settings.Default.WorkstationID,
                 RequestID = RequestId,
-                RequestType = EnumRequestType.PaymentRefund,
+                RequestType = EnumRequestType.PaymentReversal,
                 POSdata = new CardServiceRequestPOSdata()
                 {
                     LanguageCode = Settings.Default.LanguageCode,
