@@ -108,6 +108,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             // Uncompleted operations are removed before the reconciliation window opens, so the
             // totals run against finished operations only.
             Extensions.WatchTimer(() => PluginHelpers.CcvContext.RemoveAllUnCompletedOperation());
+            Extensions.WatchTimer(() => PluginHelpers.CcvBackup.AddShiftInBackup(PluginHelpers.CcvContext.GetOpenedSession()));
 
             CloseShiftAction();
 
