@@ -153,7 +153,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvTerminal
                     new XAttribute("ApprovalCode", transaction.ApprovalCode),
                     new XAttribute("CardCircuit", cardCircuit),
                     new XAttribute("MaskedCardNumber", maskedCardNumber),
-                    new XAttribute("TimeStamp", transaction.Time.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)),
+                    new XAttribute("TimeStamp", Format(transaction.Time)),
                     new XAttribute("RequestSignature", "false"),
                     new XAttribute("RequestIdentification", "false"),
                     new XAttribute("RequestMerchantSignature", "false")));
@@ -201,7 +201,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvTerminal
                     new XElement(Opi + "CardInfo", new XAttribute("CardNumber", maskedCardNumber), new XAttribute("CardLabelName", cardCircuit)),
                     new XElement(Opi + "TransactionInfo",
                         new XAttribute("AuthorisationCode", transaction.ApprovalCode),
-                        new XAttribute("DateAndTime", transaction.Time.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)),
+                        new XAttribute("DateAndTime", Format(transaction.Time)),
                         new XElement(Opi + "TotalAmount", new XAttribute("Currency", transaction.Currency), Format(transaction.Amount))))));
         }
 
