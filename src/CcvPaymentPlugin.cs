@@ -26,6 +26,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
     {
         private readonly CompositeDisposable subscriptions;
         private CcvPaymentProcessor paymentSystem;
+        private static bool ownsUiDispatcher;
 
         private readonly Func<PluginMenu, string> menuSelectPluginMenu = item => item.Name;
 
@@ -158,15 +159,21 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                 // Blocks the constructor until Startup has fired, so Application.Current is set
                 // before any menu action calls Dispatcher.Invoke.
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
         /// <summary>
-        /// Stops whichever dispatcher Application.Current points to, including one the plugin did
-        /// not create, and waits for its thread to end.
+        /// Stops the dispatcher the plugin created and waits for its thread to end. A front's own
+        /// Application is left running.
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
+            if (!ownsUiDispatcher)
+            {
+                return;
+            }
+
             Application.Current.Dispatcher.InvokeShutdown();
             Application.Current.Dispatcher.Thread.Join();
         }
@@ -250,8 +257,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                     aTask.Wait();
 
                     // If the window constructor or ShowDialog threw, paymentWindow stays null and
-                    // this line throws a NullReferenceException.
-                    reprint = paymentWindow.CvvPaymentClass;
+                    // so does reprint, which shows the "data not loaded" error below.
+                    reprint = paymentWindow?.CvvPaymentClass;
 
                     PluginContext.Log.Debug("ShowMenu.10001 :: external screen finished");
                     break;
@@ -273,6 +280,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                         }
                     }
 
+                    if (reprint == null) return;
                     break;
                 case 10003:
                     var selectedDate = vm.ShowCalendarPopup(DateTime.Now, Language.SelectDate, new DateTime(2022, 1, 1), new DateTime(2042, 1, 1));
@@ -293,8 +301,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                         return;
                     }
 
-                    // Groups are keyed by the nullable OrderNumber. A null key throws on .Value.
-                    var listShiftNumber = result10003.Select(x => x.Key.Value).ToList();
+                    // Groups are keyed by the nullable OrderNumber; cheques without a number are left out.
+                    var listShiftNumber = result10003.Where(x => x.Key.HasValue).Select(x => x.Key.Value).ToList();
 
                     var resNNumber = vm.ShowChooserPopup(string.Format(Language.ShowMenu_SelectChequeAt, date.ToString("dd MMM yyyy")),
                         listShiftNumber.Select(s => s.ToString()).ToList());
@@ -311,6 +319,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                     if (result10003Detailed == null || result10003Detailed.Count == 0)
                     {
                         vm.ShowErrorPopup(string.Format(Language.BillNotFound, listShiftNumber[resNNumber]));
+                        return;
                     }
                     else
                     {
@@ -410,7 +419,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             aTask.Start();
             aTask.Wait();
 
-            var result10004 = paymentWindow.CvvPaymentClass;
+            var result10004 = paymentWindow?.CvvPaymentClass;
 
             PluginContext.Log.Debug("ShowMenu.10004 :: external screen finished");
             PluginContext.Log.Debug(result10004);
@@ -436,9 +445,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                 new XAttribute("right", result10004?.ServiceResponse?.Reconciliation.FirstTransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))));
             rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_LastTransactionDate),
                 new XAttribute("right", result10004?.ServiceResponse?.Reconciliation.LastTransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))));
-            // Throws if CircuitTotals is null, even though the sums below guard against null. A
-            // circuit with a null TotalAmount also throws here.
-            foreach (var row in result10004?.ServiceResponse?.Reconciliation.CircuitTotals)
+            // No CircuitTotals prints no circuits. A circuit with a null TotalAmount throws here.
+            foreach (var row in result10004?.ServiceResponse?.Reconciliation.CircuitTotals ?? Enumerable.Empty<ServiceResponseReconciliationCircuitTotals>())
             {
                 rows.Add(new XElement("np"));
                 rows.Add(new XElement("left", row.CardCircuit));

@@ -223,7 +223,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         windowTask.Start();
         windowTask.Wait();
         PluginContext.Log.Debug("EmergencyCancelPayment :: external screen finished");
-        cvvOperation = paymentWindow.CvvPaymentClass;
+        cvvOperation = paymentWindow?.CvvPaymentClass ?? new CcvPaymentClass();
         this.FinalWithSave(operation.OperationInstance, order, cvvOperation);
         PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", (object) requestType));
       }));
@@ -279,6 +279,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             PluginContext.Log.Debug("Pay ::  resultOperation != null && !resultOperation.OperationCompleted");
             PluginContext.Log.Debug("Pay ::  resultLM.OriginalHeader?[0].RequestID : " + resultLM.OriginalHeader?[0].RequestID);
             PluginContext.Log.Warn("GetLastMessage :: Closing this payment wo pay.");
+            // A failed reprint has no card response; FinalWithSave then throws its error message.
+            if (cvvOperation.CardServiceResponse == null)
+              this.FinalWithSave(operation.OperationInstance, order, cvvOperation, true);
             // The recovered response takes the request id and tender data from the last message,
             // because the reprint response does not describe the original authorisation.
             cvvOperation.CardServiceResponse.RequestID = resultLM.OriginalHeader?[0].RequestID;
@@ -356,8 +359,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
 
     /// <summary>
     /// Maps every non-success terminal result to a message. With throwded set, it prints any slips
-    /// first and then throws, so the guest still gets the failure slip. Success and any unlisted
-    /// results give an empty string.
+    /// first and then throws, so the guest still gets the failure slip. Success gives an empty
+    /// string.
     /// </summary>
     private string CheckOveralResult(
       CcvOrder ccvOrder,
@@ -374,6 +377,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         case EnumOverallResult.Aborted:
         case EnumOverallResult.TimedOut:
         case EnumOverallResult.MissingMandatoryData:
+        case EnumOverallResult.FormatError:
+        case EnumOverallResult.ValidationError:
           if (throwded)
           {
             PluginContext.Log.Error("CheckOveralResult :: " + result.ToString() + " ");
@@ -432,7 +437,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           // Success and Failure are kept as finished operations. Other terminal results remove the
           // pending record, so it is never offered for recovery. Results not listed here leave the
           // record unchanged.
-          switch (ccvPaymentClass.CardServiceResponse.OverallResult)
+          switch (ccvPaymentClass.CardServiceResponse?.OverallResult ?? ccvPaymentClass.ServiceResponse.OverallResult)
           {
             case EnumOverallResult.Success:
             case EnumOverallResult.Failure:
@@ -689,8 +694,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         windowTask.Wait();
         PluginContext.Log.Debug("Pay :: external screen finished");
         // A window that failed to open leaves paymentWindow null; the failure is logged inside the
-        // dispatcher call.
-        cvvOperation = paymentWindow.CvvPaymentClass;
+        // dispatcher call, and the empty result makes FinalWithSave cancel the operation.
+        cvvOperation = paymentWindow?.CvvPaymentClass ?? new CcvPaymentClass();
         this.FinalWithSave(operation.OperationInstance, order, cvvOperation);
         List<string> messages = new List<string>();
         // These flags come from the first tender only. All raised requirements are shown together
@@ -843,7 +848,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         windowTask.Start();
         windowTask.Wait();
         PluginContext.Log.Debug("ReturnPayment :: external screen finished");
-        cvvOperation = paymentWindow.CvvPaymentClass;
+        cvvOperation = paymentWindow?.CvvPaymentClass ?? new CcvPaymentClass();
         this.FinalWithSave(operation.OperationInstance, order, cvvOperation);
         PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", (object) requestType));
       }));

@@ -124,8 +124,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 						null,
 						null);
 					// Gives each attempt one second to connect before it counts as a failure and
-					// is retried after the configured pause.
-					connectionCancel = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1), false);
+					// is retried after the configured pause; a refused connection fails at once.
+					connectionCancel = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1), false) && tcpClient.Connected;
 					if (connectionCancel) {
 						break;
 					}
@@ -163,6 +163,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 				} catch (Exception e) {
 					PluginContext.Log.Error("Channel0Client.RunClient", e);
 				} finally {
+					tcpClient.Close();
 					// Cancelling here stops the listening server when the exchange ends, whether
 					// it succeeded or not.
 					_ct?.Cancel();

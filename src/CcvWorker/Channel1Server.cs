@@ -233,6 +233,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
 
                     tcpClient.Client.Shutdown(SocketShutdown.Send);
                     Extensions.Debug(PluginContext.Log, $"Channel1Server.HandleTcpClient :: TcpClient {tcpClient.Client?.RemoteEndPoint.ToString() ?? "[bad address]"} kick off.");
+                    tcpClient.Close();
                 }
             }
             catch (ObjectDisposedException ex)

@@ -29,11 +29,12 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
             catch (System.IO.IOException ioex)
             {
                 PluginContext.Log.Error("ExtensionTcp.RecieveMessage.IOException", ioex);
+                throw;
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error("ExtensionTcp.SendMessage", ex);
-               
+                throw;
             }
         }
 
@@ -50,6 +51,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
             var sizeCount = 0;
 
             string messageString = string.Empty;
+            var decoder = System.Text.Encoding.UTF8.GetDecoder();
+            var chars = new char[2];
 
             while (true)
             {
@@ -69,7 +72,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
                         packetSize = CcvPacketExtension.GetPacketSize(byteList) + 3;
 
                     if (sizeCount > 3)
-                        messageString += ((char) value[0]).ToString();
+                        messageString += new string(chars, 0, decoder.GetChars(value, 0, 1, chars, 0));
 
                     sizeCount++;
 
@@ -81,7 +84,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
                 catch (System.IO.IOException ioex)
                 {
                     PluginContext.Log.Error("ExtensionTcp.RecieveMessage.IOException", ioex);
-                    break;
+                    throw;
                 }
                 catch (Exception ex)
                 {

@@ -361,17 +361,17 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.OrdersStorage
 				}
 
 				cvvOrder.CvvApproveCode = cvvPaymentClass.EJournal?.TransactionInfo?.AuthorisationCode ?? string.Empty;
-				// EJournal present but TransactionInfo null throws here; EJournal null leaves the
-				// payment without a date, so GetChequesByNumber skips it.
-				cvvOrder.CvvDateTime = cvvPaymentClass.EJournal == null ? (DateTime?)null : DateTime.Parse(cvvPaymentClass.EJournal.TransactionInfo.DateAndTime);
-				cvvOrder.CvvId = cvvPaymentClass.CardServiceResponse.RequestID;
+				// An e-journal without transaction info leaves the payment without a date, as does
+				// no e-journal, so GetChequesByNumber skips it.
+				cvvOrder.CvvDateTime = cvvPaymentClass.EJournal?.TransactionInfo == null ? (DateTime?)null : DateTime.Parse(cvvPaymentClass.EJournal.TransactionInfo.DateAndTime);
+				cvvOrder.CvvId = cvvPaymentClass.CardServiceResponse?.RequestID ?? cvvPaymentClass.ServiceResponse.RequestID;
 			
 				if (cvvPaymentClass.Journal1 != null) cvvOrder.CvvJournal1.Add(new CvvJournal1 { Data = cvvPaymentClass.Journal1?.ToXml()?.GetBytes() ?? new byte[] { } });
 				if (cvvPaymentClass.Journal2 != null) cvvOrder.CvvJournal2.Add(new CvvJournal2 { Data = cvvPaymentClass.Journal2?.ToXml()?.GetBytes() ?? new byte[] { } });
 				if (cvvPaymentClass.Printer1 != null) cvvOrder.CvvPrinter1.Add(new CvvPrinter1 { Data = cvvPaymentClass.Printer1?.ToXml()?.GetBytes() ?? new byte[] { } });
 				if (cvvPaymentClass.Printer2 != null) cvvOrder.CvvPrinter2.Add(new CvvPrinter2 { Data = cvvPaymentClass.Printer2?.ToXml()?.GetBytes() ?? new byte[] { } });
 
-				cvvOrder.CvvStatus = (int)cvvPaymentClass.CardServiceResponse.OverallResult;
+				cvvOrder.CvvStatus = (int)(cvvPaymentClass.CardServiceResponse?.OverallResult ?? cvvPaymentClass.ServiceResponse.OverallResult);
 
 				_instance.SubmitChanges();
             });

@@ -126,11 +126,11 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.Tests
                     sender.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
                     using (var receiver = listener.AcceptTcpClient())
                     {
-                        var bytes = "<CardServiceResponse RequestID=\"1\"/>".ToCcvPacket().Concat("abc".ToCcvPacket()).ToArray();
+                        var bytes = "<CardServiceResponse RequestID=\"1\"/>".ToCcvPacket().Concat("Bedrag € 12,50".ToCcvPacket()).ToArray();
                         sender.GetStream().Write(bytes, 0, bytes.Length);
 
                         Assert.Equal("<CardServiceResponse RequestID=\"1\"/>", receiver.GetStream().RecieveMessage());
-                        Assert.Equal("abc", receiver.GetStream().RecieveMessage());
+                        Assert.Equal("Bedrag € 12,50", receiver.GetStream().RecieveMessage());
                     }
                 }
             }

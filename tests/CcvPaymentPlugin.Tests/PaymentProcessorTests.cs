@@ -81,6 +81,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.Tests
             Assert.Equal(string.Format(Language.OperationFailedOnPinpad, "Failure"), processor.ThrowsInCvvPaymentClass(null, failed, false));
             Assert.Contains("Failure", processor.ThrowsInCvvPaymentClass(null, failed, false));
             Assert.Equal(string.Empty, processor.ThrowsInCvvPaymentClass(null, succeeded, false));
+            foreach (var rejected in new[] { EnumOverallResult.FormatError, EnumOverallResult.ValidationError })
+                Assert.Equal(string.Format(Language.OperationFailedOnPinpad, rejected), processor.ThrowsInCvvPaymentClass(null, new CcvPaymentClass { CardServiceResponse = new CardServiceResponse { OverallResult = rejected } }, false));
             Assert.Equal(string.Format(Language.OperationFailedOnPinpad, "Aborted"), processor.ThrowsInCvvPaymentClass(null, reconciled, false));
             Assert.Equal(Language.WrongDataFromPinpad, processor.ThrowsInCvvPaymentClass(null, new CcvPaymentClass(), false));
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Brarovo.Front.Api.CcvPaymentPlugin.CcvTerminal;
 using Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker;
 using Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker.Xsd;
@@ -113,11 +114,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.Tests
         }
 
         [Fact]
-        public void NoTerminalGivesNull()
+        public void NoTerminalGivesNullAndALateOneIsRetried()
         {
             terminal.Dispose();
 
             Assert.Null(Send(CardRequest(EnumRequestType.CardPayment, "pay1", 1m)));
+
+            Task.Delay(500).ContinueWith(_ => terminal.Start());
+            Assert.Equal("pay2", Send(CardRequest(EnumRequestType.CardPayment, "pay2", 1m))?.RequestID);
         }
     }
 }
