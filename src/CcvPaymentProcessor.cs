@@ -57,7 +57,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       {
         PluginContext.Log.Error("CanPaySilently :: " + ex.Message, ex);
       }
-      PluginContext.Log.Debug(string.Format("CanPaySilently :: finished with result {0}.", (object) flag));
+      PluginContext.Log.Debug(string.Format("CanPaySilently :: finished with result {0}.", flag));
       return flag;
     }
 
@@ -65,7 +65,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
 
     public static string PaymentSystemName = "CCV Payment";
 
-    public static IPaymentType PaymentType => PluginContext.Operations.GetPaymentTypes().LastOrDefault<IPaymentType>((Func<IPaymentType, bool>) (paymentType => paymentType.Kind == PaymentTypeKind.External && PluginContext.Operations.GetPaymentSystemKey(paymentType) == CcvPaymentProcessor.PaymentSystemKey));
+    public static IPaymentType PaymentType => PluginContext.Operations.GetPaymentTypes().LastOrDefault(paymentType => paymentType.Kind == PaymentTypeKind.External && PluginContext.Operations.GetPaymentSystemKey(paymentType) == CcvPaymentProcessor.PaymentSystemKey);
 
     string IPaymentProcessor.PaymentSystemKey => CcvPaymentProcessor.PaymentSystemKey;
 
@@ -112,21 +112,21 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       if (Settings.Default.EnableTipping)
       {
         IOrder orderById = PluginContext.Operations.GetOrderById(orderId);
-        decimal? paidSum = orderById.Payments?.Sum<IPaymentItem>((Func<IPaymentItem, decimal>) (x => x.Sum));
+        decimal? paidSum = orderById.Payments?.Sum(x => x.Sum);
         // When the order has no payments list, the remaining sum is taken as zero, not as the
         // order total.
         decimal remainingSum = paidSum.HasValue ? orderById.ResultSum - paidSum.Value : 0M;
-        int selectChoice = viewManager.ShowChooserPopup(string.Format(Language.CollectData_PayWithTipsOrderSumPayd, (object) orderById.ResultSum.ToString("0.00"), (object) remainingSum.ToString("0.00")), (IList<string>) values, -1);
+        int selectChoice = viewManager.ShowChooserPopup(string.Format(Language.CollectData_PayWithTipsOrderSumPayd, orderById.ResultSum.ToString("0.00"), remainingSum.ToString("0.00")), values, -1);
         paymentAdditionalData.Choice = selectChoice;
         if (selectChoice == 0 || selectChoice == 1)
         {
           CancellationTokenSource source = new CancellationTokenSource();
           CancellationToken token = source.Token;
           PluginContext.Log.Debug("CollectData :: external screen started");
-          KeypadWindow keypad = (KeypadWindow) null;
+          KeypadWindow keypad = null;
           // The keypad is a WPF dialog, so it runs on the UI dispatcher while this thread blocks
           // in Wait until it closes.
-          Task keypadTask = new Task((Action) (() => Application.Current.Dispatcher.Invoke((Action) (() =>
+          Task keypadTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
           {
             try
             {
@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             {
               PluginContext.Log.Info(ex.ToString());
             }
-          }))));
+          }));
           keypadTask.Start();
           keypadTask.Wait();
           decimal result;
@@ -170,9 +170,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         }
         PluginContext.Log.Debug("CollectData :: external screen finished");
         if (paymentAdditionalData.TipAmount > 0M)
-          viewManager.ShowOkPopup(PluginHelpers.FrontName, string.Format(Language.CollectData_YourTipping, (object) paymentAdditionalData.TipAmount.ToString("0.00")));
+          viewManager.ShowOkPopup(PluginHelpers.FrontName, string.Format(Language.CollectData_YourTipping, paymentAdditionalData.TipAmount.ToString("0.00")));
       }
-      context.SetCustomData(PluginHelpers.TrySerialize<PaymentAdditionalData>(paymentAdditionalData));
+      context.SetCustomData(PluginHelpers.TrySerialize(paymentAdditionalData));
     }
 
     /// <summary>
@@ -190,12 +190,12 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       IViewManager viewManager,
       IPaymentDataContext context)
     {
-      Extensions.WatchTimer((Action) (() =>
+      Extensions.WatchTimer(() =>
       {
         EnumRequestType requestType = EnumRequestType.PaymentReversal;
-        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} started ]===============================================", (object) requestType));
+        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} started ]===============================================", requestType));
         IOrder order = PluginContext.Operations.TryGetOrderById(orderId.Value);
-        CcvPaymentClass cvvOperation = (CcvPaymentClass) null;
+        CcvPaymentClass cvvOperation = null;
         CardServiceResponse refundResponse = context.GetRollbackData<CardServiceResponse>();
         if (refundResponse == null)
           throw new PaymentActionFailedException(Language.OperationNotFoundInLocalDb);
@@ -204,14 +204,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         if (check.paymentSkipped)
           return;
         CancellationTokenSource source = new CancellationTokenSource();
-        CcvWindow paymentWindow = (CcvWindow) null;
+        CcvWindow paymentWindow = null;
         CancellationToken token = source.Token;
         PluginContext.Log.Debug("EmergencyCancelPayment :: external screen started");
-        Task windowTask = new Task((Action) (() => Application.Current.Dispatcher.Invoke((Action) (() =>
+        Task windowTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
         {
           try
           {
-            paymentWindow = new CcvWindow(requestType, operation.RequestId, order, refundResponse, false, new Guid?(), 0M, false);
+            paymentWindow = new CcvWindow(requestType, operation.RequestId, order, refundResponse, false, null, 0M, false);
             paymentWindow.ShowDialog();
             source.Cancel();
           }
@@ -219,14 +219,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           {
             PluginContext.Log.Info(ex.ToString());
           }
-        }))));
+        }));
         windowTask.Start();
         windowTask.Wait();
         PluginContext.Log.Debug("EmergencyCancelPayment :: external screen finished");
         cvvOperation = paymentWindow?.CvvPaymentClass ?? new CcvPaymentClass();
         this.FinalWithSave(operation.OperationInstance, order, cvvOperation);
-        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", (object) requestType));
-      }));
+        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", requestType));
+      });
     }
 
     public void EmergencyCancelPaymentSilently(
@@ -259,9 +259,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
     {
       return Extensions.WatchTimer<((string RequestId, CcvOrder OperationInstance) operation, bool paymentSkipped)>(() =>
       {
-        (string RequestId, CcvOrder OperationInstance) operation = this.GetRequestId(requestType, order, new Guid?(paymentItemId), transactionId, isDonation);
+        (string RequestId, CcvOrder OperationInstance) operation = this.GetRequestId(requestType, order, paymentItemId, transactionId, isDonation);
         CardServiceResponse resultLM = this.GetLastMessage(viewManager);
-        PluginContext.Log.Warn(string.Format("Pay ({0}) :: OverallResult from GetLastMessage {1}", (object) resultLM.RequestID, (object) resultLM.OriginalHeader[0].OverallResult));
+        PluginContext.Log.Warn(string.Format("Pay ({0}) :: OverallResult from GetLastMessage {1}", resultLM.RequestID, resultLM.OriginalHeader[0].OverallResult));
         // Any last result other than Success means nothing is waiting to be recovered, so the
         // caller runs the operation normally.
         if (resultLM.OriginalHeader[0].OverallResult != EnumOverallResult.Success)
@@ -318,21 +318,21 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                 }
               }
             };
-            if (resultLM.Tender[0].Text != null && resultLM.Tender[0].Text.Any<string>())
-              cvvOperation.CardServiceResponse.Tender[0].Text.AddRange((IEnumerable<string>) resultLM.Tender[0].Text);
+            if (resultLM.Tender[0].Text != null && resultLM.Tender[0].Text.Any())
+              cvvOperation.CardServiceResponse.Tender[0].Text.AddRange(resultLM.Tender[0].Text);
             // If FinalWithSave returns false, the recovery is treated as not done and the caller
             // goes on with a fresh terminal request.
             if (!this.FinalWithSave(operation.OperationInstance, order, cvvOperation, true))
               return (operation, false);
             // Rollback data is stored so that a later refund or reversal can find the approval
             // code of this recovered payment.
-            context.SetRollbackData<CardServiceResponse>(cvvOperation.CardServiceResponse);
+            context.SetRollbackData(cvvOperation.CardServiceResponse);
             if (!isDonation)
             {
               PluginContext.Log.Debug("CheckOperation :: (SetInfoForReports) - " + (cvvOperation?.EJournal?.CardInfo?.CardNumber ?? string.Empty) + " / " + (cvvOperation?.EJournal?.CardInfo?.CardLabelName ?? string.Empty));
               context.SetInfoForReports(cvvOperation?.EJournal?.CardInfo?.CardNumber ?? string.Empty, cvvOperation?.EJournal?.CardInfo?.CardLabelName ?? string.Empty);
             }
-            PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished w/o payment ]===============================================", (object) requestType));
+            PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished w/o payment ]===============================================", requestType));
             return (operation, true);
           }
           PluginContext.Log.Debug("CheckOperation (false) :: resultOperation != null && resultOperation.OrderId == order.Id");
@@ -350,7 +350,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         else
         {
           PluginContext.Log.Debug("CheckOperation :: resultOperation != null && resultOperation.OrderId != order.Id");
-          if (!viewManager.ShowYesNoPopup(CcvPaymentProcessor.PaymentSystemName, string.Format(Language.FoundUncompletedOperationContinue, (object) resultOperation.OrderNumber)))
+          if (!viewManager.ShowYesNoPopup(CcvPaymentProcessor.PaymentSystemName, string.Format(Language.FoundUncompletedOperationContinue, resultOperation.OrderNumber)))
             throw new PaymentActionFailedException(Language.CcvPaymentProcessor_FinalWithSave_CancelOperationError);
         }
         return (operation, false);
@@ -383,9 +383,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           {
             PluginContext.Log.Error("CheckOveralResult :: " + result.ToString() + " ");
             this.PrintSlip(ccvPaymentClass);
-            throw new PaymentActionFailedException(string.Format(Language.OperationFailedOnPinpad, (object) result.ToString()));
+            throw new PaymentActionFailedException(string.Format(Language.OperationFailedOnPinpad, result.ToString()));
           }
-          return string.Format(Language.OperationFailedOnPinpad, (object) result.ToString());
+          return string.Format(Language.OperationFailedOnPinpad, result.ToString());
         default:
           return string.Empty;
       }
@@ -402,7 +402,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       CcvPaymentClass ccvPaymentClass,
       bool afterTicket = false)
     {
-      return Extensions.WatchTimer<bool>((Func<bool>) (() =>
+      return Extensions.WatchTimer(() =>
       {
         PluginContext.Log.Debug("FinalWithSave started.");
         bool flag = false;
@@ -414,21 +414,21 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         if (ccvPaymentClass.ErrorExist)
         {
           PluginContext.Log.Error("FinalWithSave :: ccvPaymentClass.ErrorExist");
-          PluginContext.Log.Debug((object) ccvPaymentClass);
+          PluginContext.Log.Debug(ccvPaymentClass);
           throw new PaymentActionFailedException(ccvPaymentClass.ErrorMessage);
         }
         if (ccvPaymentClass.CardServiceResponse == null && ccvPaymentClass.ServiceResponse == null)
         {
           PluginContext.Log.Error("FinalWithSave :: ccvPaymentClass.CardServiceResponse is null && ccvPaymentClass.ServiceResponse is null");
           PluginContext.Log.Error(Language.CcvPaymentProcessor_FinalWithSave_CancelOperationError);
-          PluginContext.Log.Debug((object) ccvPaymentClass);
+          PluginContext.Log.Debug(ccvPaymentClass);
           throw new PaymentActionFailedException(Language.CcvPaymentProcessor_FinalWithSave_CancelOperationError);
         }
         if (afterTicket)
         {
           // After a reprint, the recovered data updates the stored record by its id, and the new
           // placeholder record created by GetRequestId is removed.
-          flag = PluginHelpers.CcvContext.UpdateAfterTicketReprint(ccvPaymentClass, new Guid?(order.Id));
+          flag = PluginHelpers.CcvContext.UpdateAfterTicketReprint(ccvPaymentClass, order.Id);
           if (cvvOrder != null)
             PluginHelpers.CcvContext.DeleteOperation(cvvOrder);
         }
@@ -460,7 +460,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         this.PrintSlip(ccvPaymentClass);
         PluginContext.Log.Debug("FinalWithSave finished.");
         return flag;
-      }));
+      });
     }
 
     /// <summary>
@@ -470,11 +470,11 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
     /// </summary>
     public CardServiceResponse GetLastMessage(IViewManager viewManager = null)
     {
-      return Extensions.WatchTimer<CardServiceResponse>((Func<CardServiceResponse>) (() =>
+      return Extensions.WatchTimer(() =>
       {
         PluginContext.Log.Debug("GetLastMessage started");
-        CardServiceResponse responseDataFromPinpad = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(RequestGenerator.CardServiceRequestGen(EnumRequestType.RepeatLastMessage, GeneratorHelpers.GenerateUniqId(), (IOrder) null), (CancellationTokenSource) null, viewManager);
-        PluginContext.Log.Debug(string.Format("GetLastMessage :: Response Original OverallResult : {0}", (object) responseDataFromPinpad?.OverallResult));
+        CardServiceResponse responseDataFromPinpad = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(RequestGenerator.CardServiceRequestGen(EnumRequestType.RepeatLastMessage, GeneratorHelpers.GenerateUniqId(), null), null, viewManager);
+        PluginContext.Log.Debug(string.Format("GetLastMessage :: Response Original OverallResult : {0}", responseDataFromPinpad?.OverallResult));
         if (viewManager != null)
         {
           EnumOverallResult? overallResult = responseDataFromPinpad?.OverallResult;
@@ -486,7 +486,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         }
         PluginContext.Log.Debug("GetLastMessage finished");
         return responseDataFromPinpad;
-      }));
+      });
     }
 
     /// <summary>
@@ -533,9 +533,9 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       // The subscriptions field is replaced on every reprint. They are disposed at the end of this
       // method, even when the request throws, because the catch handles the failure.
       this.subscribtions = new CompositeDisposable();
-      this.subscribtions.Add(NotificationHelper.CashierDisplayChanged.Subscribe<List<DeviceRequestOutputTextLine>>((Action<List<DeviceRequestOutputTextLine>>) (message => viewManager.ChangeProgressBarMessage(string.Join("\n", message.Select<DeviceRequestOutputTextLine, string>((Func<DeviceRequestOutputTextLine, string>) (x => (x?.Value)?.Trim() ?? string.Empty)))))));
-      this.subscribtions.Add(NotificationHelper.EJournalChanged.Subscribe<DeviceRequestOutputEJournal>((Action<DeviceRequestOutputEJournal>) (ejournal => ccvPaymentClass.EJournal = ejournal)));
-      this.subscribtions.Add(NotificationHelper.JournalPrinterChanged.Subscribe<List<DeviceRequestOutputTextLine>>((Action<List<DeviceRequestOutputTextLine>>) (jprinter =>
+      this.subscribtions.Add(NotificationHelper.CashierDisplayChanged.Subscribe(message => viewManager.ChangeProgressBarMessage(string.Join("\n", message.Select(x => (x?.Value)?.Trim() ?? string.Empty)))));
+      this.subscribtions.Add(NotificationHelper.EJournalChanged.Subscribe(ejournal => ccvPaymentClass.EJournal = ejournal));
+      this.subscribtions.Add(NotificationHelper.JournalPrinterChanged.Subscribe(jprinter =>
       {
         // The first printer or journal output fills slot 1 and every later one goes to slot 2, so
         // a third output overwrites the second.
@@ -543,21 +543,21 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           ccvPaymentClass.Journal1 = PrinterHelpers.ConvertToXElement(jprinter);
         else
           ccvPaymentClass.Journal2 = PrinterHelpers.ConvertToXElement(jprinter);
-      })));
-      this.subscribtions.Add(NotificationHelper.PrinterChanged.Subscribe<List<DeviceRequestOutputTextLine>>((Action<List<DeviceRequestOutputTextLine>>) (printer =>
+      }));
+      this.subscribtions.Add(NotificationHelper.PrinterChanged.Subscribe(printer =>
       {
         if (ccvPaymentClass.Printer1 == null)
           ccvPaymentClass.Printer1 = PrinterHelpers.ConvertToXElement(printer);
         else
           ccvPaymentClass.Printer2 = PrinterHelpers.ConvertToXElement(printer);
-      })));
+      }));
       try
       {
         viewManager.ChangeProgressBarMessage(Language.Pay_PrintLastTicket);
         string uniqId = GeneratorHelpers.GenerateUniqId();
-        CardServiceRequest source = RequestGenerator.CardServiceRequestGen(EnumRequestType.TicketReprint, uniqId, (IOrder) null);
-        source.ToXml<CardServiceRequest>();
-        ccvPaymentClass.CardServiceResponse = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(source, (CancellationTokenSource) null, (IViewManager) null);
+        CardServiceRequest source = RequestGenerator.CardServiceRequestGen(EnumRequestType.TicketReprint, uniqId, null);
+        source.ToXml();
+        ccvPaymentClass.CardServiceResponse = Channel0Client.RunTcpClient<CardServiceRequest, CardServiceResponse>(source, null, null);
       }
       catch
       {
@@ -616,7 +616,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         return;
       // With a tip, the payment item is set to ToPay, the order part only; the tip is added later
       // as a separate donation in ProcessTips.
-      operationService.ChangePaymentItemSum(serializeObject.ToPay, new decimal?(), new decimal?(), paymentItem, operationService.GetOrderById(order.Id), PluginHelpers.GetCredentials(operationService));
+      operationService.ChangePaymentItemSum(serializeObject.ToPay, null, null, paymentItem, operationService.GetOrderById(order.Id), PluginHelpers.GetCredentials(operationService));
     }
 
     public bool OnPreliminaryPaymentEditing(
@@ -648,7 +648,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       IPaymentDataContext context)
     {
       decimal newSum = sum;
-      Extensions.WatchTimer((Action) (() =>
+      Extensions.WatchTimer(() =>
       {
         PaymentAdditionalData tipping = PluginHelpers.TryDeserialize<PaymentAdditionalData>(context.GetCustomData());
         if (tipping == null)
@@ -659,29 +659,29 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         if (tipping.TipAmount > 0M)
         {
           newSum += tipping.TipAmount;
-          if (!viewManager.ShowYesNoPopup(PluginHelpers.FrontName, string.Format(Language.CcvPaymentProcessor_Pay_TotalWithTipsContinue, (object) newSum)))
+          if (!viewManager.ShowYesNoPopup(PluginHelpers.FrontName, string.Format(Language.CcvPaymentProcessor_Pay_TotalWithTipsContinue, newSum)))
             throw new PaymentActionCancelledException();
         }
         EnumRequestType requestType = EnumRequestType.CardPayment;
-        CcvPaymentClass cvvOperation = (CcvPaymentClass) null;
+        CcvPaymentClass cvvOperation = null;
         // The zero check comes after the tip prompt, so a zero sum is refused even when a tip was
         // entered.
         if (sum == 0M)
           throw new PaymentActionFailedException(Language.SumCantbeNull);
-        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} started ]===============================================", (object) requestType));
+        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} started ]===============================================", requestType));
         ((string RequestId, CcvOrder OperationInstance) operation, bool paymentSkipped) check = this.CheckOperation(requestType, order, paymentItem.Id, transactionId, viewManager, context);
         (string RequestId, CcvOrder OperationInstance) operation = check.operation;
         if (check.paymentSkipped)
           return;
         CancellationTokenSource source = new CancellationTokenSource();
-        CcvWindow paymentWindow = (CcvWindow) null;
+        CcvWindow paymentWindow = null;
         CancellationToken token = source.Token;
         PluginContext.Log.Debug("Pay :: external screen started");
-        Task windowTask = new Task((Action) (() => Application.Current.Dispatcher.Invoke((Action) (() =>
+        Task windowTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
         {
           try
           {
-            paymentWindow = new CcvWindow(requestType, operation.RequestId, order, (CardServiceResponse) null, false, new Guid?(paymentItem.Id), newSum, false);
+            paymentWindow = new CcvWindow(requestType, operation.RequestId, order, null, false, paymentItem.Id, newSum, false);
             paymentWindow.ShowDialog();
             source.Cancel();
           }
@@ -689,7 +689,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           {
             PluginContext.Log.Info(ex.ToString());
           }
-        }))));
+        }));
         windowTask.Start();
         windowTask.Wait();
         PluginContext.Log.Debug("Pay :: external screen finished");
@@ -707,15 +707,15 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         if (cvvOperation.CardServiceResponse?.Tender?[0].Authorisation?.RequestMerchantSignature == true)
           messages.Add(Language.MerchantSignRequired);
         if (messages.Count > 0)
-          viewManager.ShowOkPopup(CcvPaymentProcessor.PaymentSystemName, string.Join("\n\n", (IEnumerable<string>) messages));
-        context.SetRollbackData<CardServiceResponse>(cvvOperation.CardServiceResponse);
+          viewManager.ShowOkPopup(CcvPaymentProcessor.PaymentSystemName, string.Join("\n\n", messages));
+        context.SetRollbackData(cvvOperation.CardServiceResponse);
         PluginContext.Log.Debug("Pay :: (SetInfoForReports) - " + (cvvOperation?.EJournal?.CardInfo?.CardNumber ?? string.Empty) + " / " + (cvvOperation?.EJournal?.CardInfo?.CardLabelName ?? string.Empty));
         context.SetInfoForReports(cvvOperation?.EJournal?.CardInfo?.CardNumber ?? string.Empty, cvvOperation?.EJournal?.CardInfo?.CardLabelName ?? string.Empty);
         // Rollback data and report info are written before the tip is added, so they always
         // describe the card payment itself.
         this.ProcessTips(cvvOperation, order, tipping, operationService, context);
-        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", (object) requestType));
-      }));
+        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", requestType));
+      });
     }
 
     /// <summary>
@@ -733,28 +733,28 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
     {
       tipping.CardNumber = cvvOperation?.EJournal?.CardInfo?.CardNumber ?? string.Empty;
       tipping.CardType = cvvOperation?.EJournal?.CardInfo?.CardLabelName ?? string.Empty;
-      context.SetCustomData(PluginHelpers.TrySerialize<PaymentAdditionalData>(tipping));
+      context.SetCustomData(PluginHelpers.TrySerialize(tipping));
       if (!Settings.Default.EnableTipping)
         return;
       PluginContext.Log.Debug("Pay.ProcessTips :: Trying to add tips");
       if (!(tipping.TipAmount > 0M))
         return;
-      PluginContext.Log.Debug(string.Format("Pay.ProcessTips :: Tips amount {0}", (object) tipping.TipAmount));
-      IDonationType donationType = ((IEnumerable<IDonationType>) operationService.GetDonationTypesCompatibleWith(order)).FirstOrDefault<IDonationType>((Func<IDonationType, bool>) (dt => ((IEnumerable<IPaymentType>) dt.PaymentTypes).Any<IPaymentType>((Func<IPaymentType, bool>) (x => x.Kind == PaymentTypeKind.External && x.Id == PaymentType.Id))));
+      PluginContext.Log.Debug(string.Format("Pay.ProcessTips :: Tips amount {0}", tipping.TipAmount));
+      IDonationType donationType = operationService.GetDonationTypesCompatibleWith(order).FirstOrDefault(dt => dt.PaymentTypes.Any(x => x.Kind == PaymentTypeKind.External && x.Id == PaymentType.Id));
       if (donationType != null)
       {
-        PluginContext.Log.Debug(string.Format("Pay.ProcessTips :: donationType is {0} - {1}", (object) donationType.Name, (object) donationType.Id));
-        IPaymentType paymentType = ((IEnumerable<IPaymentType>) donationType.PaymentTypes).FirstOrDefault<IPaymentType>((Func<IPaymentType, bool>) (x => x.Kind == PaymentTypeKind.External && x.Id == PaymentType.Id));
+        PluginContext.Log.Debug(string.Format("Pay.ProcessTips :: donationType is {0} - {1}", donationType.Name, donationType.Id));
+        IPaymentType paymentType = donationType.PaymentTypes.FirstOrDefault(x => x.Kind == PaymentTypeKind.External && x.Id == PaymentType.Id);
         if (paymentType != null)
         {
-          PluginContext.Log.Debug(string.Format("Pay.ProcessTips :: paymentType is {0} - {1}", (object) paymentType.Name, (object) paymentType.Id));
+          PluginContext.Log.Debug(string.Format("Pay.ProcessTips :: paymentType is {0} - {1}", paymentType.Name, paymentType.Id));
           PluginContext.Log.Debug("Pay.ProcessTips :: Donation adding started");
           // SilentPay is set before serialising, so the donation copy allows silent payment while
           // the data already stored for the card payment keeps it false.
           tipping.SilentPay = true;
-          operationService.AddDonation(PluginHelpers.GetCredentials(operationService), order, donationType, paymentType, (IPaymentItemAdditionalData) new ExternalPaymentItemAdditionalData()
+          operationService.AddDonation(PluginHelpers.GetCredentials(operationService), order, donationType, paymentType, new ExternalPaymentItemAdditionalData()
           {
-            CustomData = PluginHelpers.TrySerialize<PaymentAdditionalData>(tipping)
+            CustomData = PluginHelpers.TrySerialize(tipping)
           }, false, tipping.TipAmount);
           PluginContext.Log.Debug("Pay.ProcessTips :: Donation adding finished");
         }
@@ -785,7 +785,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         PaymentAdditionalData serializeObject = PluginHelpers.TryDeserialize<PaymentAdditionalData>(context.GetCustomData());
         if (serializeObject == null)
           throw new Exception("PaymentAdditionalData doesn't exist.");
-        PluginContext.Log.Debug((object) serializeObject);
+        PluginContext.Log.Debug(serializeObject);
         PluginContext.Log.Debug("PaySilently :: (SetInfoForReports) - (" + serializeObject?.CardNumber + " / " + serializeObject?.CardType + ")");
         context.SetInfoForReports(serializeObject?.CardNumber, serializeObject?.CardType);
         PluginContext.Log.Debug("PaySilently :: finished.");
@@ -812,7 +812,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       IViewManager viewManager,
       IPaymentDataContext context)
     {
-      Extensions.WatchTimer((Action) (() =>
+      Extensions.WatchTimer(() =>
       {
         CardServiceResponse refundResponse = context.GetRollbackData<CardServiceResponse>();
         if (refundResponse == null)
@@ -820,23 +820,23 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         EnumRequestType requestType = EnumRequestType.PaymentRefund;
         if (PluginHelpers.CcvContext.FindAuthCodeInCurrentSession(refundResponse.Tender[0].Authorisation.ApprovalCode))
           requestType = EnumRequestType.PaymentReversal;
-        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} started ]===============================================", (object) requestType));
+        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} started ]===============================================", requestType));
         // orderId must have a value here; a null order id raises an exception.
         IOrder order = PluginContext.Operations.TryGetOrderById(orderId.Value);
-        CcvPaymentClass cvvOperation = (CcvPaymentClass) null;
+        CcvPaymentClass cvvOperation = null;
         ((string RequestId, CcvOrder OperationInstance) operation, bool paymentSkipped) check = this.CheckOperation(requestType, order, paymentTypeId, transactionId, viewManager, context, true);
         (string RequestId, CcvOrder OperationInstance) operation = check.operation;
         if (check.paymentSkipped)
           return;
         CancellationTokenSource source = new CancellationTokenSource();
-        CcvWindow paymentWindow = (CcvWindow) null;
+        CcvWindow paymentWindow = null;
         CancellationToken token = source.Token;
         PluginContext.Log.Debug("ReturnPayment :: external screen started");
-        Task windowTask = new Task((Action) (() => Application.Current.Dispatcher.Invoke((Action) (() =>
+        Task windowTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
         {
           try
           {
-            paymentWindow = new CcvWindow(requestType, operation.RequestId, order, refundResponse, false, new Guid?(), 0M, false);
+            paymentWindow = new CcvWindow(requestType, operation.RequestId, order, refundResponse, false, null, 0M, false);
             paymentWindow.ShowDialog();
             source.Cancel();
           }
@@ -844,14 +844,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           {
             PluginContext.Log.Info(ex.ToString());
           }
-        }))));
+        }));
         windowTask.Start();
         windowTask.Wait();
         PluginContext.Log.Debug("ReturnPayment :: external screen finished");
         cvvOperation = paymentWindow?.CvvPaymentClass ?? new CcvPaymentClass();
         this.FinalWithSave(operation.OperationInstance, order, cvvOperation);
-        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", (object) requestType));
-      }));
+        PluginContext.Log.Debug(string.Format("====================================[ Operation {0} finished ]===============================================", requestType));
+      });
     }
 
     public void ReturnPaymentWithoutOrder(
