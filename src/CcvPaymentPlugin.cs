@@ -229,8 +229,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                     CcvWindow paymentWindow = null;
 
                     var source = new CancellationTokenSource();
-                    // ReSharper disable once UnusedVariable
-                    var token = source.Token;
                     PluginContext.Log.Debug("ShowMenu.10001 :: external screen started");
                     // The task only marshals onto the UI dispatcher. Wait blocks the caller until
                     // the modal dialog closes, so the window's result can be read right after.
@@ -395,7 +393,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             var source = new CancellationTokenSource();
             CcvWindow paymentWindow = null;
 
-            var token = source.Token;
             var aTask = new Task(() =>
             {
                 Application.Current.Dispatcher.Invoke(() =>

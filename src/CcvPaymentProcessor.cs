@@ -121,7 +121,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         if (selectChoice == 0 || selectChoice == 1)
         {
           CancellationTokenSource source = new CancellationTokenSource();
-          CancellationToken token = source.Token;
           PluginContext.Log.Debug("CollectData :: external screen started");
           KeypadWindow keypad = null;
           // The keypad is a WPF dialog, so it runs on the UI dispatcher while this thread blocks
@@ -205,7 +204,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           return;
         CancellationTokenSource source = new CancellationTokenSource();
         CcvWindow paymentWindow = null;
-        CancellationToken token = source.Token;
         PluginContext.Log.Debug("EmergencyCancelPayment :: external screen started");
         Task windowTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
         {
@@ -675,7 +673,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           return;
         CancellationTokenSource source = new CancellationTokenSource();
         CcvWindow paymentWindow = null;
-        CancellationToken token = source.Token;
         PluginContext.Log.Debug("Pay :: external screen started");
         Task windowTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
         {
@@ -830,7 +827,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
           return;
         CancellationTokenSource source = new CancellationTokenSource();
         CcvWindow paymentWindow = null;
-        CancellationToken token = source.Token;
         PluginContext.Log.Debug("ReturnPayment :: external screen started");
         Task windowTask = new Task(() => Application.Current.Dispatcher.Invoke(() =>
         {

@@ -110,8 +110,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 			}
 			PluginContext.Log.Debug("Channel0Client.RunClient :: Started");
 
-			T2 response;
-			response = default;
+			T2 response = default;
 
 			TcpClient tcpClient = null;
 			bool connectionCancel = false;

@@ -140,8 +140,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
                     {
                         if(eio.InnerException is SocketException sockEx)
                         {
-                            var errorCode = sockEx.SocketErrorCode;
-
                             PluginContext.Log.Error($"Channel1Server.HandleListenerTcpClient (R) {sockEx.SocketErrorCode}:: no data received for 50 seconds.", eio);
                             token.ThrowIfCancellationRequested();
                         }
@@ -218,8 +216,6 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker
                     {
                         if(eio.InnerException is SocketException sockEx)
                         {
-                            var errorCode = sockEx.SocketErrorCode;
-
                             PluginContext.Log.Error($"Channel1Server.HandleListenerTcpClient (W) {sockEx.SocketErrorCode}:: no data received for 50 seconds.", eio);
                             token.ThrowIfCancellationRequested();
                         }
