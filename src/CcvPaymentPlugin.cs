@@ -265,14 +265,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                     var numberResult = vm.ShowInputDialog(Language.EnterChequeNumber, InputDialogTypes.Number) as NumberInputDialogResult;
                     if (numberResult != null)
                     {
-                        var result10002 = PluginHelpers.CcvContext.GetChequesByNumber(numberResult.Number);
-                        if (result10002 == null || result10002.Count == 0)
+                        var chequesByNumber = PluginHelpers.CcvContext.GetChequesByNumber(numberResult.Number);
+                        if (chequesByNumber == null || chequesByNumber.Count == 0)
                         {
                             vm.ShowErrorPopup(string.Format(Language.BillNotFound, numberResult.Number));
                         }
                         else
                         {
-                            reprint = GetMenuSelectByCheck(result10002, vm, numberResult.Number);
+                            reprint = GetMenuSelectByCheck(chequesByNumber, vm, numberResult.Number);
 
                             if (reprint == null) return;
                         }
@@ -289,39 +289,39 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
 
                     var date = selectedDate.Value;
 
-                    var result10003 = PluginHelpers
+                    var chequesByDate = PluginHelpers
                         .CcvContext.GetChequesByDate(date.Date).OrderBy(z => z.CvvDateTime).GroupBy(x => x.OrderNumber);
                     // GroupBy never returns null. An empty date gives an empty list, and the
                     // chooser's negative result below handles that case.
-                    if (result10003 is null)
+                    if (chequesByDate is null)
                     {
                         vm.ShowErrorPopup(string.Format(Language.ShowMenu_OperationsOnDateOnCcvPinpadNotfound, date.ToString("dd MMM yyyy")));
                         return;
                     }
 
                     // Groups are keyed by the nullable OrderNumber; cheques without a number are left out.
-                    var listShiftNumber = result10003.Where(x => x.Key.HasValue).Select(x => x.Key.Value).ToList();
+                    var chequeNumbers = chequesByDate.Where(x => x.Key.HasValue).Select(x => x.Key.Value).ToList();
 
-                    var resNNumber = vm.ShowChooserPopup(string.Format(Language.ShowMenu_SelectChequeAt, date.ToString("dd MMM yyyy")),
-                        listShiftNumber.Select(s => s.ToString()).ToList());
+                    var selectedIndex = vm.ShowChooserPopup(string.Format(Language.ShowMenu_SelectChequeAt, date.ToString("dd MMM yyyy")),
+                        chequeNumbers.Select(s => s.ToString()).ToList());
 
                     // A negative index means the chooser was cancelled or had nothing to show.
-                    if (resNNumber < 0)
+                    if (selectedIndex < 0)
                     {
                         vm.ShowErrorPopup(Language.ShowMenu_NothingToSelect);
                         return;
                     }
 
-                    var result10003Detailed = PluginHelpers.CcvContext.GetChequesByNumber(listShiftNumber[resNNumber]);
+                    var cheques = PluginHelpers.CcvContext.GetChequesByNumber(chequeNumbers[selectedIndex]);
 
-                    if (result10003Detailed == null || result10003Detailed.Count == 0)
+                    if (cheques == null || cheques.Count == 0)
                     {
-                        vm.ShowErrorPopup(string.Format(Language.BillNotFound, listShiftNumber[resNNumber]));
+                        vm.ShowErrorPopup(string.Format(Language.BillNotFound, chequeNumbers[selectedIndex]));
                         return;
                     }
                     else
                     {
-                        reprint = GetMenuSelectByCheck(result10003Detailed, vm, listShiftNumber[resNNumber]);
+                        reprint = GetMenuSelectByCheck(cheques, vm, chequeNumbers[selectedIndex]);
 
                         if (reprint == null) return;
                     }
@@ -416,14 +416,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             aTask.Start();
             aTask.Wait();
 
-            var result10004 = paymentWindow?.CvvPaymentClass;
+            var reconciliationResult = paymentWindow?.CvvPaymentClass;
 
             PluginContext.Log.Debug("ShowMenu.10004 :: external screen finished");
-            PluginContext.Log.Debug(result10004);
+            PluginContext.Log.Debug(reconciliationResult);
 
             // When there is no reconciliation data, for example a cancelled or failed window, the
             // session is left open and nothing is printed.
-            if (result10004?.ServiceResponse?.Reconciliation == null)
+            if (reconciliationResult?.ServiceResponse?.Reconciliation == null)
             {
                 PluginContext.Log.Debug("CloseShiftAction :: finished.");
                 return;
@@ -437,13 +437,13 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             rows.Add(new XElement("np"));
             rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_Terminal), new XAttribute("right", Settings.Default.WorkstationID)));
             rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_TillShift),
-                new XAttribute("right", result10004?.ServiceResponse?.Reconciliation.ShiftNumber)));
+                new XAttribute("right", reconciliationResult?.ServiceResponse?.Reconciliation.ShiftNumber)));
             rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_FirstTransactionDate),
-                new XAttribute("right", result10004?.ServiceResponse?.Reconciliation.FirstTransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))));
+                new XAttribute("right", reconciliationResult?.ServiceResponse?.Reconciliation.FirstTransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))));
             rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_LastTransactionDate),
-                new XAttribute("right", result10004?.ServiceResponse?.Reconciliation.LastTransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))));
+                new XAttribute("right", reconciliationResult?.ServiceResponse?.Reconciliation.LastTransactionDate.ToString("yyyy-MM-dd HH:mm:ss"))));
             // No CircuitTotals prints no circuits. A circuit with a null TotalAmount throws here.
-            foreach (var row in result10004?.ServiceResponse?.Reconciliation.CircuitTotals ?? Enumerable.Empty<ServiceResponseReconciliationCircuitTotals>())
+            foreach (var row in reconciliationResult?.ServiceResponse?.Reconciliation.CircuitTotals ?? Enumerable.Empty<ServiceResponseReconciliationCircuitTotals>())
             {
                 rows.Add(new XElement("np"));
                 rows.Add(new XElement("left", row.CardCircuit));
@@ -454,8 +454,8 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
             }
             rows.Add(new XElement("np"));
             rows.Add(new XElement("center", "Total"));
-            rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_NumberOfPayments), new XAttribute("right", result10004?.ServiceResponse?.Reconciliation.CircuitTotals?.Sum(x => x.NumberOfPayments) ?? 0)));
-            rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_TotalAmount), new XAttribute("right", decimal.Round(result10004?.ServiceResponse?.Reconciliation.CircuitTotals?.Sum(x => x.TotalAmount.Value) ?? 0.00m, 2))));
+            rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_NumberOfPayments), new XAttribute("right", reconciliationResult?.ServiceResponse?.Reconciliation.CircuitTotals?.Sum(x => x.NumberOfPayments) ?? 0)));
+            rows.Add(new XElement("pair", new XAttribute("left", Language.ShowMenu_TotalAmount), new XAttribute("right", decimal.Round(reconciliationResult?.ServiceResponse?.Reconciliation.CircuitTotals?.Sum(x => x.TotalAmount.Value) ?? 0.00m, 2))));
             report.Add(rows);
             PrinterHelpers.PrintData(report);
 
@@ -469,18 +469,18 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         /// When there is one operation, it is returned without asking. When there are several, the
         /// user picks one. A cancelled choice returns null.
         /// </summary>
-        private CcvPaymentClass GetMenuSelectByCheck(List<CcvPaymentClass> result10002, IViewManager vm, int resNNumber)
+        private CcvPaymentClass GetMenuSelectByCheck(List<CcvPaymentClass> cheques, IViewManager vm, int chequeNumber)
         {
             CcvPaymentClass reprint = null;
 
-            if (result10002.Count > 1)
+            if (cheques.Count > 1)
             {
                 List<PluginMenu> attrSource = new List<PluginMenu>();
                 // The index counts every operation, including those skipped for a null
-                // CardServiceResponse. That way menu Id i always maps to result10002[i].
+                // CardServiceResponse. That way menu Id i always maps to cheques[i].
                 int i = 0;
 
-                foreach (var item in result10002)
+                foreach (var item in cheques)
                 {
                     if (item.CardServiceResponse != null)
                     {
@@ -504,17 +504,17 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
                     i++;
                 }
 
-                var selectMenu = vm.ShowChooserPopup(string.Format(Language.SelectOperationToChequeNo, resNNumber), attrSource, menuSelectPluginMenu);
+                var selectMenu = vm.ShowChooserPopup(string.Format(Language.SelectOperationToChequeNo, chequeNumber), attrSource, menuSelectPluginMenu);
                 if (selectMenu == null)
                 {
                     return null;
                 }
 
-                reprint = result10002[selectMenu.Id];
+                reprint = cheques[selectMenu.Id];
             }
             else
             {
-                reprint = result10002[0];
+                reprint = cheques[0];
             }
 
             return reprint;
