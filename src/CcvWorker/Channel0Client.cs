@@ -54,13 +54,13 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 			PluginContext.Log.Debug("Channel0Client.RunClient (CardService) :: (SEND)>>>> RequestID " + requestId + ":\n" + requestMsg);
 
 			string responseId = string.Empty;
-			var clientStreamReader = tcpClient.GetStream();
+			var clientStream = tcpClient.GetStream();
 
-			if (!clientStreamReader.CanRead) {
+			if (!clientStream.CanRead) {
 				return response;
 			}
 
-			clientStreamReader.SendMessage(requestMsg);
+			clientStream.SendMessage(requestMsg);
 			PluginContext.Log.Debug("Channel0Client.HandleTcpClient :: Send request to pinpad.");
 
 			// Receive response
@@ -69,7 +69,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 			// Replies whose RequestID differs, such as late answers to earlier requests, are
 			// skipped until the matching one arrives.
 			do {
-				responseMsg = clientStreamReader.RecieveMessage();
+				responseMsg = clientStream.RecieveMessage();
 				// Null characters are removed because the XML parser rejects them.
 				response = responseMsg.Replace("\0", "").FromXml<T2>();
 				responseId = response.GetType().GetProperty("RequestID")?.GetValue(response).ToString();
@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 			} catch (Exception) {
 				// ignored
 			}
-			int tryic = 0;
+			int attempt = 0;
 			if (_ct == null) {
 				_ct = new CancellationTokenSource();
 			}
@@ -113,7 +113,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 			T2 response = default;
 
 			TcpClient tcpClient = null;
-			bool connectionCancel = false;
+			bool connected = false;
 			IAsyncResult result = null;
 			while (true) {
 				try {
@@ -124,26 +124,26 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.CcvWorker {
 						null);
 					// Gives each attempt one second to connect before it counts as a failure and
 					// is retried after the configured pause; a refused connection fails at once.
-					connectionCancel = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1), false) && tcpClient.Connected;
-					if (connectionCancel) {
+					connected = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1), false) && tcpClient.Connected;
+					if (connected) {
 						break;
 					}
 					tcpClient.Close();
 					PluginContext.Log.Error($"Channel0Client.RunClient :: Connection with pinpad {Settings.Default.IpAddress}:{Settings.Default.ClientPort} failed.");
 					throw new TimeoutException($"Channel0Client.RunClient :: Connection with pinpad {Settings.Default.IpAddress}:{Settings.Default.ClientPort} failed.");
 				} catch {
-					tryic++;
-					viewManager?.ChangeProgressBarMessage(string.Format(Resources.Language.Pay_TryGetResponseFromPinpad, tryic, Settings.Default.RepeatLastMessageCount));
+					attempt++;
+					viewManager?.ChangeProgressBarMessage(string.Format(Resources.Language.Pay_TryGetResponseFromPinpad, attempt, Settings.Default.RepeatLastMessageCount));
 					Thread.Sleep(TimeSpan.FromSeconds(Settings.Default.RepeatLastMessageTimeout));
 					// Stops after RepeatLastMessageCount failed attempts and then returns the
 					// default response.
-					if (tryic >= Settings.Default.RepeatLastMessageCount) {
+					if (attempt >= Settings.Default.RepeatLastMessageCount) {
 						break;
 					}
 				}
 			}
 
-			if (connectionCancel) {
+			if (connected) {
 				try {
 					if (!isAbortCall) {
 						// Server is started before the request is sent so callbacks the terminal
