@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
   /// </summary>
   public sealed class CcvPaymentProcessor : IPaymentProcessor, IDisposable
   {
-    private CompositeDisposable subscribtions;
+    private CompositeDisposable subscriptions;
 
     /// <summary>
     /// Only payments whose custom data has SilentPay set may run silently. Missing or unreadable
@@ -43,7 +43,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       IPaymentDataContext context)
     {
       PluginContext.Log.Debug("CanPaySilently :: started.");
-      bool flag = false;
+      bool silentPay = false;
       try
       {
         string customData = context.GetCustomData();
@@ -51,14 +51,14 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         if (serializeObject == null)
           throw new Exception("PaymentAdditionalData not exist .");
         PluginContext.Log.Debug("CanPaySilently :: PaymentAdditionalData exist. .");
-        flag = serializeObject.SilentPay;
+        silentPay = serializeObject.SilentPay;
       }
       catch (Exception ex)
       {
         PluginContext.Log.Error("CanPaySilently :: " + ex.Message, ex);
       }
-      PluginContext.Log.Debug(string.Format("CanPaySilently :: finished with result {0}.", flag));
-      return flag;
+      PluginContext.Log.Debug(string.Format("CanPaySilently :: finished with result {0}.", silentPay));
+      return silentPay;
     }
 
     public static string PaymentSystemKey = "CcvPayment";
@@ -403,7 +403,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       return Extensions.WatchTimer(() =>
       {
         PluginContext.Log.Debug("FinalWithSave started.");
-        bool flag = false;
+        bool justReprintCheck = false;
         if (cvvOrder == null)
           PluginContext.Log.Error("cvvOrder null");
         if (ccvPaymentClass == null)
@@ -426,7 +426,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         {
           // After a reprint, the recovered data updates the stored record by its id, and the new
           // placeholder record created by GetRequestId is removed.
-          flag = PluginHelpers.CcvContext.UpdateAfterTicketReprint(ccvPaymentClass, order.Id);
+          justReprintCheck = PluginHelpers.CcvContext.UpdateAfterTicketReprint(ccvPaymentClass, order.Id);
           if (cvvOrder != null)
             PluginHelpers.CcvContext.DeleteOperation(cvvOrder);
         }
@@ -457,7 +457,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         this.ThrowsInCvvPaymentClass(cvvOrder, ccvPaymentClass);
         this.PrintSlip(ccvPaymentClass);
         PluginContext.Log.Debug("FinalWithSave finished.");
-        return flag;
+        return justReprintCheck;
       });
     }
 
@@ -530,10 +530,10 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       CcvPaymentClass ccvPaymentClass = new CcvPaymentClass();
       // The subscriptions field is replaced on every reprint. They are disposed at the end of this
       // method, even when the request throws, because the catch handles the failure.
-      this.subscribtions = new CompositeDisposable();
-      this.subscribtions.Add(NotificationHelper.CashierDisplayChanged.Subscribe(message => viewManager.ChangeProgressBarMessage(string.Join("\n", message.Select(x => (x?.Value)?.Trim() ?? string.Empty)))));
-      this.subscribtions.Add(NotificationHelper.EJournalChanged.Subscribe(ejournal => ccvPaymentClass.EJournal = ejournal));
-      this.subscribtions.Add(NotificationHelper.JournalPrinterChanged.Subscribe(jprinter =>
+      this.subscriptions = new CompositeDisposable();
+      this.subscriptions.Add(NotificationHelper.CashierDisplayChanged.Subscribe(message => viewManager.ChangeProgressBarMessage(string.Join("\n", message.Select(x => (x?.Value)?.Trim() ?? string.Empty)))));
+      this.subscriptions.Add(NotificationHelper.EJournalChanged.Subscribe(ejournal => ccvPaymentClass.EJournal = ejournal));
+      this.subscriptions.Add(NotificationHelper.JournalPrinterChanged.Subscribe(jprinter =>
       {
         // The first printer or journal output fills slot 1 and every later one goes to slot 2, so
         // a third output overwrites the second.
@@ -542,7 +542,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
         else
           ccvPaymentClass.Journal2 = PrinterHelpers.ConvertToXElement(jprinter);
       }));
-      this.subscribtions.Add(NotificationHelper.PrinterChanged.Subscribe(printer =>
+      this.subscriptions.Add(NotificationHelper.PrinterChanged.Subscribe(printer =>
       {
         if (ccvPaymentClass.Printer1 == null)
           ccvPaymentClass.Printer1 = PrinterHelpers.ConvertToXElement(printer);
@@ -571,7 +571,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin
       {
         PluginContext.Log.Debug(" ReprintLastTicket (" + operationRequestId + ") finished.");
       }
-      this.subscribtions?.Dispose();
+      this.subscriptions?.Dispose();
       return ccvPaymentClass;
     }
 

@@ -262,7 +262,7 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.OrdersStorage
 
                 foreach (var cheque in cheques)
                 {
-                    var class1 = new CcvPaymentClass() {
+                    var payment = new CcvPaymentClass() {
                         CardServiceResponse = new CcvWorker.Xsd.CardServiceResponse() { RequestType = (CcvWorker.Xsd.EnumRequestType)cheque.OperationType },
                         IsDonation = cheque.FiskalNumber ?? 0,
                         Sum = cheque.TransactionSum ?? 0
@@ -272,39 +272,39 @@ namespace Brarovo.Front.Api.CcvPaymentPlugin.OrdersStorage
                     {
                         // A missing receipt row makes GetString throw on null; the catch turns
                         // that, and any bad XML, into a null field.
-                        class1.Printer1 = Encoding.UTF8.GetString(cheque.CvvPrinter1.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
+                        payment.Printer1 = Encoding.UTF8.GetString(cheque.CvvPrinter1.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
                     }
                     catch
                     {
-                        class1.Printer1 = null;
+                        payment.Printer1 = null;
                     }
                     try
                     {
-                        class1.Printer2 = Encoding.UTF8.GetString(cheque.CvvPrinter2.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
+                        payment.Printer2 = Encoding.UTF8.GetString(cheque.CvvPrinter2.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
                     }
                     catch
                     {
-                        class1.Printer2 = null;
+                        payment.Printer2 = null;
                     }
 
                     try
                     {
-                        class1.Journal1 = Encoding.UTF8.GetString(cheque.CvvJournal1.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
+                        payment.Journal1 = Encoding.UTF8.GetString(cheque.CvvJournal1.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
                     }
                     catch
                     {
-                        class1.Journal1 = null;
+                        payment.Journal1 = null;
                     }
                     try
                     {
-                        class1.Journal2 = Encoding.UTF8.GetString(cheque.CvvJournal2.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
+                        payment.Journal2 = Encoding.UTF8.GetString(cheque.CvvJournal2.FirstOrDefault()?.Data.ToArray()).FromXml<System.Xml.Linq.XElement>();
                     }
                     catch
                     {
-                        class1.Journal2 = null;
+                        payment.Journal2 = null;
                     }
 
-                    result.Add(class1);
+                    result.Add(payment);
                 }
                 return result;
             });
